@@ -61,12 +61,15 @@ namespace UDPTrayApp
                 {
                     Text = "AlleZa GCPW Client",
                     Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath),
+                    ContextMenu = new ContextMenu(new[] { new MenuItem("Exit", OnExit) }),
                     Visible = true
                 };
 
                 cancellationTokenSource = new CancellationTokenSource();
 
-                await StartSendingLoop(destinationIP, destinationPort, concated, cancellationTokenSource.Token);
+                Task sendingLoop = StartSendingLoop(destinationIP, destinationPort, concated, cancellationTokenSource.Token);
+                Application.Run();
+                await sendingLoop;
             }
             catch (Exception)
             {
