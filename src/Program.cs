@@ -84,15 +84,16 @@ namespace UDPTrayApp
 
                 foreach (IPAddress localIP in localIPs)
                 {
-                    Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                    {
+                        IPEndPoint endpointIP = new IPEndPoint(IPAddress.Parse(destinationIP), destinationPort);
 
-                    IPEndPoint endpointIP = new IPEndPoint(IPAddress.Parse(destinationIP), destinationPort);
-
-                    // The payload is the ASCII text "WF02", then the local address, "=", the
-                    // rewritten user and a trailing NUL byte. Non-ASCII characters in the name
-                    // become "?".
-                    byte[] sendData = Encoding.ASCII.GetBytes($"WF02{localIP}={completeDomainUser}\0");
-                    socket.SendTo(sendData, endpointIP);
+                        // The payload is the ASCII text "WF02", then the local address, "=", the
+                        // rewritten user and a trailing NUL byte. Non-ASCII characters in the name
+                        // become "?".
+                        byte[] sendData = Encoding.ASCII.GetBytes($"WF02{localIP}={completeDomainUser}\0");
+                        socket.SendTo(sendData, endpointIP);
+                    }
 
                     // Spaces out the messages when the host has several IPv4 addresses. This
                     // blocks the thread and does not observe cancellation.

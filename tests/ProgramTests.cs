@@ -17,6 +17,7 @@ public class ProgramTests : IDisposable
     static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Debug/net48/Program.exe"));
     readonly Socket filter = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
     Process program;
+    EndPoint sender = new IPEndPoint(IPAddress.Any, 0);
 
     public ProgramTests() => filter.Bind(new IPEndPoint(IPAddress.Loopback, 2020));
 
@@ -37,7 +38,7 @@ public class ProgramTests : IDisposable
     {
         var buffer = new byte[4096];
         if (!filter.Poll(seconds * 1000000, SelectMode.SelectRead)) return null;
-        return Encoding.ASCII.GetString(buffer, 0, filter.Receive(buffer));
+        return Encoding.ASCII.GetString(buffer, 0, filter.ReceiveFrom(buffer, ref sender));
     }
 
     static int Run(string command)
@@ -74,8 +75,10 @@ public class ProgramTests : IDisposable
         Assert.True(first.Success);
         var addresses = NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses).Select(a => a.Address.ToString());
         Assert.Contains(first.Groups[1].Value, addresses);
+        var port = ((IPEndPoint)sender).Port;
         var clock = Stopwatch.StartNew();
         Assert.Equal(first.Value, Receive(40));
+        Assert.DoesNotContain($":{port:X4} ", File.ReadAllText("/proc/net/udp"));
         Assert.InRange(clock.Elapsed.TotalSeconds, 25, 35);
     }
 
