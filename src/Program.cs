@@ -68,6 +68,8 @@ namespace UDPTrayApp
                 cancellationTokenSource = new CancellationTokenSource();
 
                 Task sendingLoop = StartSendingLoop(destinationIP, destinationPort, concated, cancellationTokenSource.Token);
+                // A failed loop sends nothing more, so it is reported and ends the program.
+                _ = sendingLoop.ContinueWith(t => { MessageBox.Show(t.Exception.InnerException.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); OnExit(null, EventArgs.Empty); }, TaskContinuationOptions.OnlyOnFaulted);
                 Application.Run();
                 await sendingLoop;
             }

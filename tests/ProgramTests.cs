@@ -48,10 +48,12 @@ public class ProgramTests : IDisposable
         return process.ExitCode;
     }
 
-    [Fact]
-    public void TooFewArgumentsShowUsageErrorAndSendNothing()
+    [Theory]
+    [InlineData("127.0.0.1 example.com")]
+    [InlineData("127.0.0.300 example.com SCHOOL")]
+    public void BadArgumentsShowErrorAndSendNothing(string args)
     {
-        Start(@"PC\jane_example.com", "127.0.0.1 example.com");
+        Start(@"PC\jane_example.com", args);
         Assert.Equal(0, Run("timeout 30 xdotool search --sync --name '^Error$'"));
         Assert.Null(Receive(2));
     }
