@@ -82,9 +82,7 @@ namespace UDPTrayApp
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                IPAddress[] localIPs = GetLocalIPAddresses();
-
-                foreach (IPAddress localIP in localIPs)
+                foreach (IPAddress localIP in GetLocalIPAddresses())
                 {
                     using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                     {
@@ -110,8 +108,7 @@ namespace UDPTrayApp
         private static IPAddress[] GetLocalIPAddresses()
         {
             // Only IPv4 addresses are kept because the socket above is created for InterNetwork.
-            IPAddress[] localIPs = Dns.GetHostAddresses(Dns.GetHostName()).Where(ip => ip.AddressFamily == AddressFamily.InterNetwork).ToArray();
-            return localIPs;
+            return Dns.GetHostAddresses(Dns.GetHostName()).Where(ip => ip.AddressFamily == AddressFamily.InterNetwork).ToArray();
         }
 
         private static void OnExit(object sender, EventArgs e)
