@@ -55,7 +55,7 @@ namespace UDPTrayApp
                 // "PC\jane_example.com" with suffix "_example.com" gives i=2, j=7, so "jane". With
                 // no backslash, i is -1 and the name is read from the start.
                 string extractedUser = completeDomainUser.Substring(i + 1, j - i - 1);
-                string concated = localNetbios + @"\" + extractedUser;
+                string netbiosUser = localNetbios + @"\" + extractedUser;
 
                 trayIcon = new NotifyIcon
                 {
@@ -67,7 +67,7 @@ namespace UDPTrayApp
 
                 cancellationTokenSource = new CancellationTokenSource();
 
-                Task sendingLoop = StartSendingLoop(destinationIP, destinationPort, concated, cancellationTokenSource.Token);
+                Task sendingLoop = StartSendingLoop(destinationIP, destinationPort, netbiosUser, cancellationTokenSource.Token);
                 // A failed loop sends nothing more, so it is reported and ends the program.
                 _ = sendingLoop.ContinueWith(t => { MessageBox.Show(t.Exception.InnerException.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); OnExit(null, EventArgs.Empty); }, TaskContinuationOptions.OnlyOnFaulted);
                 Application.Run();
@@ -78,7 +78,7 @@ namespace UDPTrayApp
             }
         }
 
-        private static async Task StartSendingLoop(string destinationIP, int destinationPort, string completeDomainUser, CancellationToken cancellationToken)
+        private static async Task StartSendingLoop(string destinationIP, int destinationPort, string netbiosUser, CancellationToken cancellationToken)
         {
             while (!cancellationToken.IsCancellationRequested)
             {
@@ -91,7 +91,7 @@ namespace UDPTrayApp
                         // The payload is the ASCII text "WF02", then the local address, "=", the
                         // rewritten user and a trailing NUL byte. Non-ASCII characters in the name
                         // become "?".
-                        byte[] sendData = Encoding.ASCII.GetBytes($"WF02{localIP}={completeDomainUser}\0");
+                        byte[] sendData = Encoding.ASCII.GetBytes($"WF02{localIP}={netbiosUser}\0");
                         socket.SendTo(sendData, endpointIP);
                     }
 
